@@ -1,0 +1,9 @@
+using System;
+
+namespace OBRIVIA.Utilities.General
+{
+    [Serializable]
+    public class BaseCollection
+    {
+    }
+}
