@@ -74,6 +74,13 @@ namespace Example
             config.ConnectionStrings.ConnectionStrings.Add(new ConnectionStringSettings(StringTable.ConnectionName(), connectionString));
             config.Save(ConfigurationSaveMode.Modified);
             ConfigurationManager.RefreshSection("connectionStrings");
+            ConnectionStringSettingsCollection loaded = ConfigurationManager.ConnectionStrings;
+            if (loaded[StringTable.ConnectionName()]?.ConnectionString != connectionString)
+            {
+                // Mono's RefreshSection leaves a section that was read already as it was
+                loaded.Remove(StringTable.ConnectionName());
+                loaded.Add(new ConnectionStringSettings(StringTable.ConnectionName(), connectionString));
+            }
         }
 
         /// <summary>
