@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -115,7 +116,7 @@ namespace SqlServer
                                 break;
                             case 0x01: // SQL batch
                                 int headers = BitConverter.ToInt32(message, 0);
-                                Execute(Encoding.Unicode.GetString(message, headers, message.Length - headers), new Dictionary<string, string>(), writer, false);
+                                Execute(Encoding.Unicode.GetString(message, headers, message.Length - headers), new KeyValuePair<string, string>[0], writer, false);
                                 break;
                             case 0x03: // RPC
                                 ExecuteRpc(message, writer);
@@ -217,15 +218,10 @@ namespace SqlServer
                 WriteDone(writer, 0xFE, 2, 0);
                 return;
             }
-            Dictionary<string, string> values = new Dictionary<string, string>();
-            for (int i = 2; i < parameters.Count; i++)
-            {
-                values.Add(parameters[i].Key, parameters[i].Value);
-            }
-            Execute(parameters[0].Value, values, writer, true);
+            Execute(parameters[0].Value, parameters.Skip(2), writer, true); // @stmt, @params, then the values
         }
 
-        private void Execute(string sql, Dictionary<string, string> parameters, BinaryWriter writer, bool rpc)
+        private void Execute(string sql, IEnumerable<KeyValuePair<string, string>> parameters, BinaryWriter writer, bool rpc)
         {
             ushort status = 0x10; // count
             long count = 0;
