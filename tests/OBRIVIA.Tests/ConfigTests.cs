@@ -50,9 +50,10 @@ namespace OBRIVIA.Tests
             return Config.AppSettings;
         }
 
+        // changes the database through the library's own save, leaving any cached settings as they are
         private static void SetInDatabase(string name, string value)
         {
-            Program.Execute(string.Format("UPDATE {0} SET {1} = @p0 WHERE {2} = @p1", Program.TableName, StringTable.ValueColumn(), StringTable.SettingNameColumn()), value, name);
+            new Config.Setting { SettingName = name }.Value = value;
         }
 
         [Fact]
