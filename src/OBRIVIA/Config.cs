@@ -148,8 +148,7 @@ namespace OBRIVIA
                 bool functionReturnValue = false;
                 try
                 {
-                    this.Remove((string)Setting.SettingName.ToString());
-                    functionReturnValue = true;
+                    functionReturnValue = this.Remove((string)Setting.SettingName.ToString());
                     return functionReturnValue;
                 }
                 catch (Exception ex)
@@ -242,8 +241,7 @@ namespace OBRIVIA
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    ProjectData.ClearProjectError();
-                    return null;
+                    throw;
                 }
                 finally
                 {

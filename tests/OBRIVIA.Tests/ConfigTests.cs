@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlClient;
 using System.IO;
 using System.Runtime.Caching;
 using Example;
@@ -119,6 +120,7 @@ namespace OBRIVIA.Tests
             Assert.Same(added, settings["Added"]);
             Assert.True(settings.Remove(added));
             Assert.False(settings.Contains("Added"));
+            Assert.False(settings.Remove(added));
         }
 
         [Fact]
@@ -142,7 +144,8 @@ namespace OBRIVIA.Tests
             Program.Execute("ALTER TABLE " + Program.TableName + " RENAME TO moved");
             try
             {
-                Assert.Throws<InvalidOperationException>(() => LoadAfresh());
+                InvalidOperationException loadError = Assert.Throws<InvalidOperationException>(() => LoadAfresh());
+                Assert.IsType<SqlException>(loadError.InnerException);
                 Assert.Throws<InvalidOperationException>(() => settings["Theme"].Value = "Light");
             }
             finally
