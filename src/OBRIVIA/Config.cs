@@ -92,8 +92,7 @@ namespace OBRIVIA
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    Exception ex2 = ex;
-                    throw new InvalidOperationException(StringTable.ErrorMessage(), ex2);
+                    throw new InvalidOperationException(StringTable.ErrorMessage(), ex);
                 }
                 finally
                 {
@@ -109,7 +108,7 @@ namespace OBRIVIA
         {
 
             /// <summary>
-            /// Force realods from DB
+            /// Force reloads from DB
             /// </summary>
             public void Reload()
             {
@@ -129,7 +128,7 @@ namespace OBRIVIA
                 bool functionReturnValue = false;
                 try
                 {
-                    this.Add((string)Setting.SettingName.ToString(), Setting);
+                    this.Add(Setting.SettingName, Setting);
                     functionReturnValue = true;
                     return functionReturnValue;
                 }
@@ -148,7 +147,7 @@ namespace OBRIVIA
                 bool functionReturnValue = false;
                 try
                 {
-                    functionReturnValue = this.Remove((string)Setting.SettingName.ToString());
+                    functionReturnValue = this.Remove(Setting.SettingName);
                     return functionReturnValue;
                 }
                 catch (Exception ex)
@@ -215,8 +214,7 @@ namespace OBRIVIA
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    Exception ex2 = ex;
-                    throw new InvalidOperationException(StringTable.LoadErrorMessage(), ex2);
+                    throw new InvalidOperationException(StringTable.LoadErrorMessage(), ex);
                 }
             }
 
