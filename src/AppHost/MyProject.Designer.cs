@@ -76,7 +76,7 @@ namespace AppHost
 				{
 					obj2 = instance;
 				}
-				return (T) RuntimeHelpers.GetObjectValue(RuntimeHelpers.GetObjectValue(obj2));
+				return (T) obj2;
 			}
 
 			[DebuggerHidden]
@@ -96,7 +96,7 @@ namespace AppHost
 			[DebuggerHidden]
 			public override bool Equals(object o)
 			{
-				return base.Equals(RuntimeHelpers.GetObjectValue(o));
+				return base.Equals(o);
 			}
 
 			[EditorBrowsable(EditorBrowsableState.Never)]
@@ -122,18 +122,18 @@ namespace AppHost
 
 		[EditorBrowsable(EditorBrowsableState.Never)]
 		[ComVisible(false)]
-		internal sealed class ContextProvider<T0> where T0 : new()
+		internal sealed class ContextProvider<T> where T : new()
 		{
-			private readonly Microsoft.VisualBasic.MyServices.Internal.ContextValue<T0> contextValue;
+			private readonly Microsoft.VisualBasic.MyServices.Internal.ContextValue<T> contextValue;
 
 			[DebuggerHidden]
 			[SpecialName]
-			internal T0 GetInstance()
+			internal T GetInstance()
 			{
-				T0 val = this.contextValue.Value;
+				T val = this.contextValue.Value;
 				if (val == null)
 				{
-					val = Activator.CreateInstance<T0>();
+					val = Activator.CreateInstance<T>();
 					this.contextValue.Value = val;
 				}
 				return val;
@@ -143,7 +143,7 @@ namespace AppHost
 			[EditorBrowsable(EditorBrowsableState.Never)]
 			public ContextProvider()
 			{
-				this.contextValue = new Microsoft.VisualBasic.MyServices.Internal.ContextValue<T0>();
+				this.contextValue = new Microsoft.VisualBasic.MyServices.Internal.ContextValue<T>();
 			}
 		}
 	}

@@ -12,7 +12,7 @@ namespace AppHost
 	[DebuggerNonUserCode]
 	[GeneratedCode("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
 	[HideModuleName]
-	internal sealed class Resources2
+	internal sealed class Resources
 	{
 		private static ResourceManager resourceManager;
 
@@ -25,7 +25,7 @@ namespace AppHost
 			{
 				if (object.ReferenceEquals(resourceManager, null))
 				{
-					resourceManager = new ResourceManager("OBRIVIA.Resources", typeof(Resources2).Assembly);
+					resourceManager = new ResourceManager("OBRIVIA.Resources", typeof(Resources).Assembly);
 				}
 				return resourceManager;
 			}
