@@ -41,10 +41,6 @@ namespace OBRIVIA.Tests
 
     public class ConfigTests : IClassFixture<DatabaseFixture>
     {
-        public ConfigTests(DatabaseFixture database)
-        {
-        }
-
         private static Config.Settings LoadAfresh()
         {
             MemoryCache.Default.Remove(StringTable.CacheKey());
